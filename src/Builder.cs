@@ -147,7 +147,7 @@ namespace AppGenerateCSR
             var publicCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificatePath);
             // The private key is attached so that Export writes it into the PFX along with the
             // certificate.
-            publicCertificate.PrivateKey = certificateProvider;
+            publicCertificate = System.Security.Cryptography.X509Certificates.RSACertificateExtensions.CopyWithPrivateKey(publicCertificate, certificateProvider);
             Misc misc = new Misc();
             // Export takes the password only as a plain string.
             byte[] certAsPfx = publicCertificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, misc.convertToUNSecureString(password));
