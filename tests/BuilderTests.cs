@@ -39,9 +39,9 @@ namespace AppGenerateCSR.Tests
             Assert.True(request.Verify());
             Assert.Equal("CN=example.com,O=Example,C=US", request.GetCertificationRequestInfo().Subject.ToString());
             Assert.Equal(keyPair.Public, request.GetPublicKey());
-            Assert.Equal(File.ReadAllText(pathCSR), builder.generatedCSR);
-
             string csr = File.ReadAllText(pathCSR), key = File.ReadAllText(pathKey);
+            Assert.Equal(csr, builder.generatedCSR);
+
             Exception ex = Assert.ThrowsAny<Exception>(() => new Builder().generateCSR("CN=other", "secret", "site", folder));
             Assert.Equal("The file site already exists.", ex.Message);
             Assert.Equal(csr, File.ReadAllText(pathCSR));
