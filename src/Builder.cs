@@ -22,7 +22,7 @@ namespace AppGenerateCSR
             X509Name name = new X509Name(x509Name);
             RsaKeyPairGenerator rsaGen = new RsaKeyPairGenerator();
             // The modulus is 2048 bits, and 25 sets the certainty of the prime tests.
-            RsaKeyGenerationParameters rsakeyGenParams = new RsaKeyGenerationParameters(BigInteger.ValueOf(3), new SecureRandom(), 2048, 25);
+            RsaKeyGenerationParameters rsakeyGenParams = new RsaKeyGenerationParameters(BigInteger.ValueOf(65537), new SecureRandom(), 2048, 25);
 
             rsaGen.Init(rsakeyGenParams);
             AsymmetricCipherKeyPair rsaKey = rsaGen.GenerateKeyPair();
@@ -73,14 +73,16 @@ namespace AppGenerateCSR
             try
             {
                 //Save CSR
-                StreamWriter sw = new StreamWriter(pathSCR, false);
-                sw.Write(generatedCSR);
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(pathSCR, false))
+                {
+                    sw.Write(generatedCSR);
+                }
 
                 //Save Key
-                StreamWriter sk = new StreamWriter(pathKey, false);
-                sk.Write(keys);
-                sk.Close();
+                using (StreamWriter sk = new StreamWriter(pathKey, false))
+                {
+                    sk.Write(keys);
+                }
             }
             catch (System.ArgumentNullException exNull)
             {

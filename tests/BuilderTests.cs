@@ -39,6 +39,7 @@ namespace AppGenerateCSR.Tests
             Assert.True(request.Verify());
             Assert.Equal("CN=example.com,O=Example,C=US", request.GetCertificationRequestInfo().Subject.ToString());
             Assert.Equal(keyPair.Public, request.GetPublicKey());
+            Assert.Equal(BigInteger.ValueOf(65537), ((RsaKeyParameters)keyPair.Public).Exponent);
             string csr = File.ReadAllText(pathCSR), key = File.ReadAllText(pathKey);
             Assert.Equal(csr, builder.generatedCSR);
 
