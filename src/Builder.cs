@@ -29,7 +29,7 @@ namespace AppGenerateCSR
 
             // The request is signed with the new private key, binding the subject to the public
             // key. No attributes are added.
-            Pkcs10CertificationRequest kpGen = new Pkcs10CertificationRequest(
+            Pkcs10CertificationRequest certificationRequest = new Pkcs10CertificationRequest(
                 "SHA256WITHRSA",
                 name,
                 rsaKey.Public,
@@ -38,7 +38,7 @@ namespace AppGenerateCSR
 
             StringBuilder sBuilderCSR = new StringBuilder(); ;
             PemWriter pemWriter = new PemWriter(new StringWriter(sBuilderCSR));
-            pemWriter.WriteObject(kpGen);
+            pemWriter.WriteObject(certificationRequest);
             pemWriter.Writer.Flush();
             generatedCSR = sBuilderCSR.ToString();
 
@@ -59,13 +59,13 @@ namespace AppGenerateCSR
             // set above.
             keys = stringWriter.ToString();
 
-            string pathSCR = path + Path.DirectorySeparatorChar + nameFile + ".csr";
+            string pathCSR = path + Path.DirectorySeparatorChar + nameFile + ".csr";
             string pathKey = path + Path.DirectorySeparatorChar + nameFile + ".key";
 
             // Both files are checked before either is written, so a clash on either name leaves
             // the folder untouched. For example, path "C:\out" and nameFile "a" give C:\out\a.csr
             // and C:\out\a.key.
-            if (File.Exists(pathSCR) || File.Exists(pathKey))
+            if (File.Exists(pathCSR) || File.Exists(pathKey))
             {
                 throw new Exception("The file " + nameFile + " already exists.");
             }
@@ -73,7 +73,7 @@ namespace AppGenerateCSR
             try
             {
                 //Save CSR
-                using (StreamWriter sw = new StreamWriter(pathSCR, false))
+                using (StreamWriter sw = new StreamWriter(pathCSR, false))
                 {
                     sw.Write(generatedCSR);
                 }
