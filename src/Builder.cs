@@ -36,7 +36,7 @@ namespace AppGenerateCSR
                 null,
                 rsaKey.Private);
 
-            StringBuilder sBuilderCSR = new StringBuilder(); ;
+            StringBuilder sBuilderCSR = new StringBuilder();
             PemWriter pemWriter = new PemWriter(new StringWriter(sBuilderCSR));
             pemWriter.WriteObject(certificationRequest);
             pemWriter.Writer.Flush();
@@ -48,12 +48,9 @@ namespace AppGenerateCSR
             pemWriter.Writer.Flush();
             keys = sBuilderKey.ToString();
 
-            var publicKey = rsaKey.Public;
-            AsymmetricKeyParameter privateKey = rsaKey.Private;
-
             StringWriter stringWriter = new StringWriter();
             PemWriter pemKeyWriter = new PemWriter(stringWriter);
-            pemKeyWriter.WriteObject(privateKey);
+            pemKeyWriter.WriteObject(rsaKey.Private);
             pemKeyWriter.Writer.Close();
             // keys is read after Close so the PEM text is complete. This value replaces the one
             // set above.
